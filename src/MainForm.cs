@@ -460,7 +460,7 @@ namespace CoverageTool
                 // folders without one. Without this line AdditionalPath would start with \ and
                 // Path.Combine would then ignore outDirPath.
                 if (!path.EndsWith(@"\")) path += @"\";
-                var files = Directory.GetFiles(path, pattern, SearchOption.AllDirectories);
+                var files = Directory.GetFiles(fPath, pattern, SearchOption.AllDirectories);
                 foreach (var f in files)
                 {
                     var fFullPath = Path.GetFullPath(f);
