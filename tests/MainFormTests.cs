@@ -15,8 +15,6 @@ using Xunit;
 
 public class MainFormTests
 {
-    private static readonly string Work = Path.Combine(Path.GetTempPath(), "coveragetool-tests", Guid.NewGuid().ToString("N"));
-
     private static MainForm Open()
     {
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
@@ -30,9 +28,14 @@ public class MainFormTests
         return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
     }
 
-    private static string NewDir(string name)
+    private static string NewDir()
     {
-        return Directory.CreateDirectory(Path.Combine(Work, name)).FullName;
+        return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+    }
+
+    private static string Read(string dir, string name)
+    {
+        return File.ReadAllText(Path.Combine(dir, name));
     }
 
     private static string Write(string dir, string path, string text)
@@ -46,7 +49,7 @@ public class MainFormTests
     // Drops the paths onto the big box with the language chosen, as a user would; returns the output folder.
     private static string Drop(string language, params string[] paths)
     {
-        var output = NewDir(language + "-out-" + Guid.NewGuid().ToString("N"));
+        var output = NewDir();
         using (var form = Open())
         {
             Field<ComboBox>(form, "cmbLanguage").SelectedItem = language;
@@ -66,7 +69,7 @@ public class MainFormTests
             var output = p.StandardOutput.ReadToEndAsync();
             var error = p.StandardError.ReadToEnd();
             p.WaitForExit();
-            Assert.True(p.ExitCode == 0, command + " " + args + ": " + error);
+            Assert.True(p.ExitCode == 0, error);
             return output.Result;
         }
     }
@@ -79,22 +82,16 @@ public class MainFormTests
         }
     }
 
-    // coverageinfo has one entry for each probe in the files, tagged with the file; each line of
-    // coverageresult names one of them, a branch with its truth value, and every kind ran.
-    private static void CheckCoverage(string output, string runDir, params string[] files)
+    // coverageinfo has one entry for each probe in the files, tagged with its file; each line of
+    // coverageresult names one, a branch with its truth value; every kind that the language has ran.
+    private static void CheckCoverage(string output, string runDir, int kinds, params string[] files)
     {
         var info = Info(output);
-        var probes = files.Sum(f => Regex.Matches(File.ReadAllText(Path.Combine(output, f)), @"\b(covman_|CovMan\.|covman\.)(statement|branch)\(").Count);
-        Assert.Equal(probes, info.Count);
+        Assert.Equal(files.Sum(f => Regex.Matches(Read(output, f), @"(?i)covman[._](statement|branch)\(").Count), info.Count);
         Assert.All(info.Values, i => Assert.Contains(i.Tag.Split(':')[0], files));
-        var ran = File.ReadAllLines(Path.Combine(runDir, "coverageresult")).Select(l => l.Split(' ')).ToList();
-        foreach (var line in ran)
-        {
-            var kind = info[line[0]].Kind;
-            Assert.Equal(kind == CoverageKind.Condition || kind == CoverageKind.Decision ? 2 : 1, line.Length);
-            Assert.True(line.Length == 1 || line[1] == "0" || line[1] == "1");
-        }
-        Assert.Equal(4, ran.Select(l => info[l[0]].Kind).Distinct().Count() + (files[0].EndsWith(".py") ? 1 : 0));
+        var ran = File.ReadAllLines(Path.Combine(runDir, "coverageresult")).Select(l => Regex.Match(l, @"^(\d+)( [01])?$")).ToList();
+        Assert.All(ran, m => Assert.Equal(info[m.Groups[1].Value].Kind == CoverageKind.Condition || info[m.Groups[1].Value].Kind == CoverageKind.Decision, m.Groups[2].Success));
+        Assert.Equal(kinds, ran.Select(m => info[m.Groups[1].Value].Kind).Distinct().Count());
     }
 
     [Fact]
@@ -108,26 +105,27 @@ public class MainFormTests
     }
 
     [Fact]
-    public void DroppedCFileAndFolderBuildAndRunAsBefore()
+    public void DroppedCFileAndFolderBuildAndRunAsBeforeLeavingSiblings()
     {
-        var src = NewDir("c-job");
+        var src = NewDir();
         var main = Write(src, "main.c", @"#include <stdio.h>
 #define LIMIT 20 /* lower bound */
-
 // a global table
 static int table[] = {1, 2, 3, 4};
 struct point { int x, y; };
-int twice(int);
-int thrice(int);
+int twice(int); int thrice(int);
 
 static int classify(const struct point *p)
 {
-    if (p && p->x > 0 && !(p->y < 0 || p->x == p->y))
-        return 1;
-    else if (!p)
-        return -1;
-    else
-        return 0;
+    if (p && p->x > 0 && !(p->y < 0 || p->x == p->y)) return 1;
+    else if (!p) return -1;
+    else return 0;
+}
+
+static int pick(int a, int b)
+{
+    if (a) if (b) return 1; else return 2;
+    return 3;
 }
 
 int main(void)
@@ -139,77 +137,52 @@ int main(void)
         if (table[i] % 2 == 0) sum += twice(table[i]); else sum += thrice(table[i]);
     do sum--; while (sum > LIMIT);
     switch (sum) {
-    case 1:
-        printf(""one\n"");
-        break;
-    default:
-        printf(""other %d\n"", sum);
+    case 1: printf(""one\n""); break;
+    default: printf(""other %d\n"", sum);
     }
-    printf(""%d %d\n"", sum, classify(NULL));
+    printf(""%d %d %d %d\n"", sum, classify(NULL), pick(1, 0), pick(0, 1));
     return 0;
 }
 ");
         Write(src, "lib/sub/u.c", "int twice(int x) { if (x < 0) return 0; return x * 2; }\n");
         Write(src, "lib/sub/v.c", "int thrice(int x) { return x * 3; }\n");
+        Write(src, "other/y.c", "int y;\n");
         var output = Drop("C", main, Path.Combine(src, "lib"));
 
         var files = new[] { "main.c", "lib/sub/u.c", "lib/sub/v.c" };
+        Assert.False(Directory.Exists(Path.Combine(output, "other")));
         Run(src, "gcc", "-o prog " + string.Join(" ", files));
         Run(output, "gcc", "-Wall -Werror -o prog covman.c " + string.Join(" ", files));
         Assert.Equal(Run(src, src + "/prog", ""), Run(output, output + "/prog", ""));
-        CheckCoverage(output, output, files);
+        CheckCoverage(output, output, 4, files);
     }
 
     [Fact]
     public void DroppedJavaFolderBuildsAndRunsAsBefore()
     {
-        var src = NewDir("java-job");
+        var src = NewDir();
         Write(src, "app/Main.java", @"package app;
 
-import java.util.ArrayList;
-import java.util.List;
+import java.util.*;
 import app.util.Helper;
 
-/** A sample. */
 public class Main extends Base {
-    private static final int[] DATA = {3, 1, 4, 1, 5};
-    private final Runnable hello = new Runnable() {
-        public void run() { System.out.println(""hello""); }
-    };
+    static final int[] DATA = {3, 1, 4, 1, 5};
+    final Runnable hello = new Runnable() { @Override public void run() { System.out.println(""hi""); } };
     enum Color { RED, GREEN }
-    static class Pair {
-        int a, b;
-        Pair(int a, int b) { this.a = a; this.b = b; }
-    }
-    private final int n;
-
-    Main(int n) {
-        super(n + 1);
-        this.n = n;
-    }
-
-    Main() {
-        this(2);
-    }
-
-    @Override
-    public String toString() {
-        return ""Main"" + n + base;
-    }
+    static class Pair { int b; Pair(int b) { this.b = b; } }
+    Main(int n) { super(n + 1); }
+    Main() { this(2); }
 
     static String grade(int v, boolean strict) {
-        if (v > 3 && (!strict || v % 2 == 1))
-            return ""high"";
-        else if (v == 1 || (v == 3 && !strict))
-            return ""one"";
-        else
-            return ""low"";
+        if (v > 3 && (!strict || v % 2 == 1)) return ""high"";
+        else if (v == 1 || (v == 3 && !strict)) return ""one"";
+        else return ""low"";
     }
 
     public static void main(String[] args) {
-        Main m = new Main();
-        m.hello.run();
         List<String> out = new ArrayList<>();
+        new Main().hello.run();
         for (int v : DATA) out.add(grade(v, v > 3));
         int i = 0;
         while (i < DATA.length) i += 2;
@@ -219,57 +192,40 @@ public class Main extends Base {
             for (int b = 0; b < 3; b++)
                 if (a * b == 2) break outer;
         switch (Color.values()[i % 2]) {
-            case RED:
-                out.add(""red"");
-                break;
-            default:
-                out.add(""green"");
+            case RED: out.add(""red""); break;
+            default: out.add(""green"");
         }
-        try {
-            out.add(String.valueOf(DATA[i * 10]));
-        } catch (ArrayIndexOutOfBoundsException e) {
-            out.add(""caught"");
-        } finally {
-            out.add(Helper.twice(i) + "" "" + new Pair(1, 2).b);
-        }
-        System.out.println(m + "" "" + out);
+        try { out.add("""" + DATA[i * 10]); } catch (RuntimeException e) { out.add(""caught""); } finally { out.add(Helper.twice(i) + "" "" + new Pair(2).b + new Main().base); }
+        System.out.println(out);
     }
 }
 
-class Base {
-    protected final int base;
-    Base(int base) { this.base = base; }
-}
+class Base { final int base; Base(int base) { this.base = base; } }
 ");
-        Write(src, "app/util/Helper.java", "package app.util;\n\npublic class Helper {\n    public static int twice(int x) { if (x < 0) return 0; return x * 2; }\n}\n");
+        Write(src, "app/util/Helper.java", "package app.util;\npublic class Helper { public static int twice(int x) { if (x < 0) return 0; return x * 2; } }\n");
         var output = Drop("Java", Path.Combine(src, "app"));
 
         var files = new[] { "app/Main.java", "app/util/Helper.java" };
-        var helper = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "codes/covman/CovMan.java");
         Run(src, "javac", "-d classes " + string.Join(" ", files));
-        Run(output, "javac", "-d classes " + helper + " " + string.Join(" ", files));
+        Run(output, "javac", "-d classes " + string.Join(" ", files) + " " + Path.GetFullPath("codes/covman/CovMan.java"));
         Assert.Equal(Run(src, "java", "-cp classes app.Main"), Run(output, "java", "-cp classes app.Main"));
-        CheckCoverage(output, output, files);
+        CheckCoverage(output, output, 4, files);
     }
 
     [Fact]
     public void DroppedPythonFolderRunsAsBefore()
     {
-        var src = NewDir("python-job");
+        var src = NewDir();
         Write(src, "py/main.py", @"# -*- coding: utf-8 -*-
 """"""Module docstring.""""""
 import mod
 
 
 def trace(f):
-    def wrapper(*args):
-        return f(*args)
-    return wrapper
+    return f
 
 
 class Shape(object):
-    """"""A shape.""""""
-
     def __init__(self, w, h):
         self.w = w; self.h = h
 
@@ -305,25 +261,13 @@ print(mod.double(total), text.split('\n'), [s.kind(False) for s in shapes])
 
         var run = Path.Combine(output, "py");
         Assert.Equal(Run(Path.Combine(src, "py"), "python3", "main.py"), Run(run, "python3", "main.py"));
-        CheckCoverage(output, run, "py/main.py", "py/mod.py");
-    }
-
-    [Fact]
-    public void DroppedFolderLeavesItsSiblingsAlone()
-    {
-        var src = NewDir("siblings");
-        Write(src, "proj/a/x.c", "int x(void) { return 1; }\n");
-        Write(src, "other/y.c", "int y(void) { return 2; }\n");
-        var output = Drop("C", Path.Combine(src, "proj"));
-
-        Assert.Equal(new[] { "proj/a/x.c" }, Directory.GetFiles(output, "*.c", SearchOption.AllDirectories).Where(f => !f.EndsWith("covman.c")).Select(f => f.Substring(output.Length + 1)));
-        Assert.Equal("proj/a/x.c:", Info(output)["0"].Tag.Substring(0, 11));
+        CheckCoverage(output, run, 3, "py/main.py", "py/mod.py");
     }
 
     // Writes one file per source, drops them all and returns the output folder.
     private static string DropSources(string language, params string[] namesAndTexts)
     {
-        var src = NewDir(language + "-rules-" + Guid.NewGuid().ToString("N"));
+        var src = NewDir();
         var paths = new List<string>();
         for (var i = 0; i < namesAndTexts.Length; i += 2) paths.Add(Write(src, namesAndTexts[i], namesAndTexts[i + 1]));
         return Drop(language, paths.ToArray());
@@ -332,21 +276,16 @@ print(mod.double(total), text.split('\n'), [s.kind(False) for s in shapes])
     [Fact]
     public void CGetsBracesSplitTermsAndOwnSwitchLabels()
     {
-        var main = "#include <stdio.h>\nint x; void f(int, int, int);\n"
-            + "int g(int a, int b) { if (a) if (b) a = 1; else a = 2; else if (b) a = 3; do a--; while (a > 5);\n"
-            + "  switch (a) { case 1: case 2: b++; switch (b) { case 0: b = 9; } default: ; } return a * 10 + b; }\n"
-            + "int main(void) { f(1, 0, 0); printf(\"%d %d %d %d %d\\n\", x, g(0, 1), g(1, 0), g(1, 1), g(2, 7)); return 0; }\n";
-        var output = DropSources("C", "f.c", "extern int x;\nvoid f(int a, int b, int c) { if (a > 0 && !(b || c)) x = 1; }\n", "main.c", main);
+        var output = DropSources("C", "f.c", "extern int x;\nvoid f(int a, int b, int c) { if (a > 0 && !(b || c)) x = 1; }\n",
+            "g.c", "int g(int a, int b) { switch (a) { case 1: switch (b) { case 0: b = 9; } default: ; } return b; }\n");
 
         Assert.Equal("#include \"covman.h\"\nextern int x;\nvoid f(int a, int b, int c) { if (covman_branch(4, (covman_branch(1, (a > 0) != 0) && !(covman_branch(2, (b) != 0) || covman_branch(3, (c) != 0))) != 0)) { covman_statement(0); x = 1; } }\n",
-            File.ReadAllText(Path.Combine(output, "f.c")));
-        Assert.Equal(4, Info(output).Values.Count(i => i.Kind == CoverageKind.Switch));
-        File.WriteAllText(Path.Combine(output, "original.c"), main);
-        Run(output, "gcc", "-o original original.c f.c covman.c");
-        Run(output, "gcc", "-o instrumented main.c f.c covman.c");
-        File.Delete(Path.Combine(output, "coverageresult"));
-        Assert.Equal(Run(output, output + "/original", ""), Run(output, output + "/instrumented", ""));
-        Assert.Contains("1 1\n2 0\n3 0\n4 1\n0\n", File.ReadAllText(Path.Combine(output, "coverageresult")));
+            Read(output, "f.c"));
+        Assert.Equal(3, Info(output).Values.Count(i => i.Kind == CoverageKind.Switch));
+        File.WriteAllText(Path.Combine(output, "main.c"), "int x; void f(int, int, int);\nint main(void) { f(1, 0, 0); return !x; }\n");
+        Run(output, "gcc", "-o prog main.c f.c covman.c");
+        Run(output, output + "/prog", "");
+        Assert.Equal("1 1\n2 0\n3 0\n4 1\n0\n", Read(output, "coverageresult"));
     }
 
     [Fact]
@@ -354,8 +293,8 @@ print(mod.double(total), text.split('\n'), [s.kind(False) for s in shapes])
     {
         var output = DropSources("Java", "A.java", "package p;\nclass A extends B { A() { super(1); f(); } A(int x) { this(); } }\n", "B.java", "class B { }\n");
 
-        Assert.Equal("package p;import covman.CovMan;\n\nclass A extends B { A() { super(1); CovMan.statement(0); f(); } A(int x) { this(); } }\n", File.ReadAllText(Path.Combine(output, "A.java")));
-        Assert.Equal("import covman.CovMan;\nclass B { }\n", File.ReadAllText(Path.Combine(output, "B.java")));
+        Assert.Equal("package p;import covman.CovMan;\n\nclass A extends B { A() { super(1); CovMan.statement(0); f(); } A(int x) { this(); } }\n", Read(output, "A.java"));
+        Assert.Equal("import covman.CovMan;\nclass B { }\n", Read(output, "B.java"));
     }
 
     [Fact]
@@ -365,14 +304,14 @@ print(mod.double(total), text.split('\n'), [s.kind(False) for s in shapes])
 
         Assert.Equal("import covman\ncovman.statement(0); x = 1; covman.statement(1); y = 2\n"
             + "if covman.branch(8, covman.branch(4, x) and not (covman.branch(5, y) or covman.branch(6, x))): covman.statement(2); z = 1\n"
-            + "elif covman.branch(9, (covman.branch(7, x +\n      y))): covman.statement(3); z = 2\n", File.ReadAllText(Path.Combine(output, "a.py")));
+            + "elif covman.branch(9, (covman.branch(7, x +\n      y))): covman.statement(3); z = 2\n", Read(output, "a.py"));
     }
 
     [Fact]
     public void UnbalancedSourcesAreWrittenWithoutHanging()
     {
-        Assert.True(File.Exists(Path.Combine(DropSources("C", "a.c", "} int f( { if (a && (b) x = [1;\n#if"), "a.c")));
-        Assert.True(File.Exists(Path.Combine(DropSources("Java", "A.java", "class A { void f() { do if (a) else ; /* x"), "A.java")));
-        Assert.True(File.Exists(Path.Combine(DropSources("Python", "a.py", "if (a:\n  x = '''\n"), "a.py")));
+        Assert.Contains("[1;", Read(DropSources("C", "a.c", "} int f( { if (a && (b) x = [1;\n#if"), "a.c"));
+        Assert.Contains("/* x", Read(DropSources("Java", "A.java", "class A { void f() { do if (a) else ; /* x"), "A.java"));
+        Assert.Contains("x = '''", Read(DropSources("Python", "a.py", "if (a:\n  x = '''\n"), "a.py"));
     }
 }

@@ -13,7 +13,7 @@ namespace CoverageFramework.AstGenerator
     {
         private static readonly string[] opens = { "(", "[", "{" }, closes = { ")", "]", "}" }, groups = { "paren", "bracket", "brace" };
         private readonly Regex token;
-        private List<KeyValuePair<string, List<string>>> tokens;
+        private List<Tuple<string, List<string>>> tokens;
         private int pos;
 
         protected TokenParser(string hidden, string strings)
@@ -24,13 +24,13 @@ namespace CoverageFramework.AstGenerator
         public XDocument GenerateXml(string path)
         {
             var root = new XElement("unit");
-            tokens = new List<KeyValuePair<string, List<string>>>();
+            tokens = new List<Tuple<string, List<string>>>();
             pos = 0;
             foreach (Match m in token.Matches(File.ReadAllText(path, Paraiba.Text.XEncoding.SJIS)))
             {
-                if (!m.Groups["h"].Success) tokens.Add(new KeyValuePair<string, List<string>>(m.Value, new List<string>()));
+                if (!m.Groups["h"].Success) tokens.Add(Tuple.Create(m.Value, new List<string>()));
                 else if (tokens.Count == 0) root.Add(new XElement("HIDDEN", m.Value));
-                else tokens.Last().Value.Add(m.Value);
+                else tokens.Last().Item2.Add(m.Value);
             }
             Parse(root);
             return new XDocument(root);
@@ -45,7 +45,7 @@ namespace CoverageFramework.AstGenerator
 
         protected string Peek(int ahead = 0)
         {
-            return pos + ahead < tokens.Count ? tokens[pos + ahead].Key : null;
+            return pos + ahead < tokens.Count ? tokens[pos + ahead].Item1 : null;
         }
 
         protected static XElement Add(XElement parent, string name)
@@ -60,8 +60,8 @@ namespace CoverageFramework.AstGenerator
         protected bool Consume(XElement parent)
         {
             var t = tokens[pos++];
-            parent.Add(new XElement("TOKEN", t.Key), t.Value.Select(h => new XElement("HIDDEN", h)));
-            return t.Value.Any(h => h.Contains("\n") && !h.StartsWith("\\"));
+            parent.Add(new XElement("TOKEN", t.Item1), t.Item2.Select(h => new XElement("HIDDEN", h)));
+            return t.Item2.Any(h => h.Contains("\n") && !h.StartsWith("\\"));
         }
 
         // A token, or a whole bracket group; any close bracket ends a group, end of file too.

@@ -6,7 +6,6 @@ using CoverageFramework.Model;
 using CoverageFramework.Operator;
 using CoverageFramework.Operator.Selector;
 using CoverageFramework.Utility;
-using CoverageFramework.Utility.Pair;
 using XRange = CoverageFramework.Utility.Pair.Pair<System.Xml.Linq.XElement, System.Xml.Linq.XElement>;
 
 namespace CoverageFramework
@@ -103,7 +102,7 @@ namespace CoverageFramework.Utility
 
         public static IEnumerable<XElement> Elements(XRange range)
         {
-            for (var e = range.First; ; e = (XElement)e.ElementsAfterSelf().First())
+            for (var e = range.First; ; e = e.ElementsAfterSelf().First())
             {
                 yield return e;
                 if (e == range.Second) break;
@@ -282,7 +281,7 @@ namespace CoverageFramework.Operator
             this.suffix = suffix;
         }
 
-        public XElement Decorate(XRange range, int id)
+        public void Decorate(XRange range, int id)
         {
             var nodes = new List<XNode> { range.First };
             while (nodes.Last() != range.Second)
@@ -293,7 +292,6 @@ namespace CoverageFramework.Operator
             range.First.AddBeforeSelf(wrap);
             nodes.ForEach(n => n.Remove());
             wrap.Add(nodes, string.Format(suffix, id));
-            return wrap;
         }
     }
 
