@@ -264,7 +264,8 @@ print(mod.double(total), text.split('\n'), [s.kind(False) for s in shapes])
         CheckCoverage(output, run, 3, "py/main.py", "py/mod.py");
     }
 
-    // Writes one file per source, drops them all and returns the output folder.
+    // Writes one file per source, drops them all and returns the output folder. Each test drops a
+    // bad file too: unbalanced input must neither hang nor throw.
     private static string DropSources(string language, params string[] namesAndTexts)
     {
         var src = NewDir();
@@ -277,7 +278,8 @@ print(mod.double(total), text.split('\n'), [s.kind(False) for s in shapes])
     public void CGetsBracesSplitTermsAndOwnSwitchLabels()
     {
         var output = DropSources("C", "f.c", "extern int x;\nvoid f(int a, int b, int c) { if (a > 0 && !(b || c)) x = 1; }\n",
-            "g.c", "int g(int a, int b) { switch (a) { case 1: switch (b) { case 0: b = 9; } default: ; } return b; }\n");
+            "g.c", "int g(int a, int b) { switch (a) { case 1: switch (b) { case 0: b = 9; } default: ; } return b; }\n",
+            "bad.c", "} int f( { if (a && (b) x = [1;\n#if");
 
         Assert.Equal("#include \"covman.h\"\nextern int x;\nvoid f(int a, int b, int c) { if (covman_branch(4, (covman_branch(1, (a > 0) != 0) && !(covman_branch(2, (b) != 0) || covman_branch(3, (c) != 0))) != 0)) { covman_statement(0); x = 1; } }\n",
             Read(output, "f.c"));
@@ -291,27 +293,25 @@ print(mod.double(total), text.split('\n'), [s.kind(False) for s in shapes])
     [Fact]
     public void JavaLeavesConstructorCallsFirstAndImportsAfterPackage()
     {
-        var output = DropSources("Java", "A.java", "package p;\nclass A extends B { A() { super(1); f(); } A(int x) { this(); } }\n", "B.java", "class B { }\n");
+        var output = DropSources("Java", "A.java", "package p;\nclass A { A() { this(1); } A(int x) { super(); } public static void main(String[] a) { if (a.length == 0) new A(); } }\n",
+            "B.java", "class B { }\n", "bad.java", "class C { void f() { do if (a) else ; /* x");
 
-        Assert.Equal("package p;import covman.CovMan;\n\nclass A extends B { A() { super(1); CovMan.statement(0); f(); } A(int x) { this(); } }\n", Read(output, "A.java"));
+        Assert.Equal("package p;import covman.CovMan;\n\nclass A { A() { this(1); } A(int x) { super(); } public static void main(String[] a) { if (CovMan.branch(2, CovMan.branch(1, a.length == 0))) { CovMan.statement(0); new A(); } } }\n", Read(output, "A.java"));
         Assert.Equal("import covman.CovMan;\nclass B { }\n", Read(output, "B.java"));
+        Run(output, "javac", "-d . A.java " + Path.GetFullPath("codes/covman/CovMan.java"));
+        Run(output, "java", "p.A");
+        Assert.Equal("1 1\n2 1\n0\n", Read(output, "coverageresult"));
     }
 
     [Fact]
     public void PythonSplitsLogicalLinesInlineSuitesAndElif()
     {
-        var output = DropSources("Python", "a.py", "x = 1; y = 2\nif x and not (y or x): z = 1\nelif (x +\n      y): z = 2\n");
+        var output = DropSources("Python", "a.py", "x = 1; y = 2\nif x and not (y or x): z = 1\nelif (x +\n      y): z = 2\n", "bad.py", "if (a:\n  x = '''\n");
 
         Assert.Equal("import covman\ncovman.statement(0); x = 1; covman.statement(1); y = 2\n"
             + "if covman.branch(8, covman.branch(4, x) and not (covman.branch(5, y) or covman.branch(6, x))): covman.statement(2); z = 1\n"
             + "elif covman.branch(9, (covman.branch(7, x +\n      y))): covman.statement(3); z = 2\n", Read(output, "a.py"));
-    }
-
-    [Fact]
-    public void UnbalancedSourcesAreWrittenWithoutHanging()
-    {
-        Assert.Contains("[1;", Read(DropSources("C", "a.c", "} int f( { if (a && (b) x = [1;\n#if"), "a.c"));
-        Assert.Contains("/* x", Read(DropSources("Java", "A.java", "class A { void f() { do if (a) else ; /* x"), "A.java"));
-        Assert.Contains("x = '''", Read(DropSources("Python", "a.py", "if (a:\n  x = '''\n"), "a.py"));
+        Run(output, "python3", "a.py");
+        Assert.Equal("0\n1\n4 1\n5 1\n8 0\n7 1\n9 1\n3\n", Read(output, "coverageresult"));
     }
 }

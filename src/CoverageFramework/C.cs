@@ -3,7 +3,6 @@ using CoverageFramework.Operator.Selector;
 
 namespace CoverageFramework.AstGenerator.C
 {
-    // C: preprocessor lines are hidden text.
     public class AstGenerator : CStyleAstGenerator
     {
         public AstGenerator() : base(@"|#(\\\r?\n|[^\n])*") { }

@@ -93,7 +93,6 @@ namespace CoverageFramework.Utility
             return new ChainSelector(selectors.ToArray());
         }
 
-        // The range from the first to the last of the elements, none if there are none.
         public static IEnumerable<XRange> Range(IEnumerable<XElement> elements)
         {
             var list = elements.ToList();
@@ -109,7 +108,6 @@ namespace CoverageFramework.Utility
             }
         }
 
-        // The content of a bracket group: its elements but the open token and the close token.
         public static IEnumerable<XElement> Inside(XElement group)
         {
             var content = group.Elements().Skip(1).ToList();
@@ -141,7 +139,6 @@ namespace CoverageFramework.Operator.Selector
         IEnumerable<XRange> Select(XRange range);
     }
 
-    // Applies itself to each element of the range.
     public abstract class XElementSelector : IXElementRangeSelector
     {
         public IEnumerable<XRange> Select(XRange range)
@@ -152,7 +149,6 @@ namespace CoverageFramework.Operator.Selector
         protected abstract IEnumerable<XRange> Select(XElement e);
     }
 
-    // Every element of the given names within the range.
     public class ElementSelector : XElementSelector
     {
         private readonly string[] names;

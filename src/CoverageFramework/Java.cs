@@ -44,7 +44,6 @@ namespace CoverageFramework.Operator.Generator.Java
 
 namespace CoverageFramework.Embedder
 {
-    // The import goes after the package declaration, when there is one.
     public class ImportEmbedderForJava : ImportEmbeder
     {
         public override void Embed(XElement root, TextGenerator generator)

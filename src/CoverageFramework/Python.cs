@@ -55,7 +55,6 @@ namespace CoverageFramework.AstGenerator.Python2
 
 namespace CoverageFramework.Operator.Selector.Python
 {
-    // What stands between if or elif and the header's colon.
     public class IfConditionExpressionSelectorForPython : IfSelector
     {
         protected override IEnumerable<XRange> Pick(XElement e)
