@@ -453,9 +453,10 @@ namespace CoverageTool
             var fPath = Path.GetFullPath(path);
             // A dropped folder keeps its own name in AdditionalPath. Dropping C:\src\proj gives
             // base C:\src\, so C:\src\proj\a\B.java maps to proj\a\B.java.
+            // A dropped drive root is its own base.
             if (Directory.Exists(path))
             {
-                path = Directory.GetParent(fPath).FullName;
+                path = Directory.GetParent(fPath)?.FullName ?? fPath;
                 // GetParent returns a drive root such as C:\ with a trailing separator, but other
                 // folders without one. Without this line AdditionalPath would start with \ and
                 // Path.Combine would then ignore outDirPath.
