@@ -220,7 +220,6 @@ namespace CoverageTool
             foreach (var codePath in codePathes)
             {
                 var fi = new FileInfo(codePath.FullPath);
-                Path.ChangeExtension(fi.Name, null);
 
                 var cu = astGenerator.GenerateXml(fi.FullName);
                 cu = astCleaner.Clean(cu);
@@ -307,7 +306,6 @@ namespace CoverageTool
             foreach (var codePath in codePathes)
             {
                 var fi = new FileInfo(codePath.FullPath);
-                Path.ChangeExtension(fi.Name, null);
 
                 var cu = astGenerator.GenerateXml(fi.FullName);
                 cu = astCleaner.Clean(cu);
@@ -365,7 +363,6 @@ namespace CoverageTool
             foreach (var codePath in codePathes)
             {
                 var fi = new FileInfo(codePath.FullPath);
-                Path.ChangeExtension(fi.Name, null);
 
                 var cu = astGenerator.GenerateXml(fi.FullName);
                 cu = astCleaner.Clean(cu);
